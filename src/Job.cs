@@ -145,10 +145,11 @@ namespace PDFSignCLClient
                         Priority = 5,
                         GfiName = ""
                     };
-                    // This call is synchronous. Errors inside it are swallowed, so the job is
-                    // marked uploaded even when no JobGuID was set, and that job then fails later
-                    // in DownloadFile.
+                    // This call is synchronous and swallows errors: an upload that gave no
+                    // JobGuID counts a failed attempt, like the other upload errors.
                     UploadJobAsync(ejbd);
+                    if (String.IsNullOrEmpty(JobGuID))
+                        throw new Exception(PDFSignCLClient.Properties.Resources.UploadFailed);
                     Status = jobStatus.uploaded;                            
                     Working = false;
                     _Error = String.Empty;

@@ -269,10 +269,7 @@ namespace PDFSignCLClient
                 for (int i = 0; i < parameters.Length; i++)
                 {
                     string str = parameters[i].ToString();
-                    // This check matches "/src" without "=" and is tested first, so an argument
-                    // whose text contains "/src" anywhere is taken as the source, even if it also
-                    // holds another key.
-                    if (str.ToLower().Contains("/src"))
+                    if (str.ToLower().Contains("/src="))
                         SourceFilePath = str;
                     else if (str.ToLower().Contains("/dst="))
                         DestinationFilePath = str;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using PDFSignCLClient.Properties;
 using Xunit;
@@ -75,14 +76,16 @@ namespace PDFSignCLClient.Tests
             Assert.False(Directory.Exists(Path.Combine(dir, "out", "sub")));
         }
 
+        // The destination lies in a folder named src, which must not be taken for /src.
         [Fact]
         public void SubfoldersAreMirroredIntoDestination()
         {
             Pdf("in/a.pdf");
             Pdf("in/sub/b.pdf");
-            Run("/src=" + Path.Combine(dir, "in"), "/dst=" + Path.Combine(dir, "signed"), "/subfolders=true");
-            AssertSigned(Path.Combine(dir, "signed", "a.pdf"));
-            AssertSigned(Path.Combine(dir, "signed", "sub", "b.pdf"));
+            string signed = Path.Combine(dir, "src", "signed");
+            Run("/src=" + Path.Combine(dir, "in"), "/dst=" + signed, "/subfolders=true");
+            AssertSigned(Path.Combine(signed, "a.pdf"));
+            AssertSigned(Path.Combine(signed, "sub", "b.pdf"));
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "in"), "*", SearchOption.AllDirectories));
         }
 
@@ -96,6 +99,18 @@ namespace PDFSignCLClient.Tests
             AssertSigned(inPlace);
             AssertSigned(target);
             Assert.False(File.Exists(moved));
+        }
+
+        [Fact]
+        public void UnreadablePdfIsDroppedAfterItsAttempts()
+        {
+            string good = Pdf("in/good.pdf"), bad = Path.Combine(dir, "in", "bad.pdf");
+            File.WriteAllText(bad, "not a PDF");
+            Task run = Task.Run(() => Run("/src=" + Path.Combine(dir, "in"), "/dst=" + Path.Combine(dir, "out"), "/log=" + log));
+            Assert.True(run.Wait(TimeSpan.FromMinutes(2)), "the run did not end");
+            AssertSigned(Path.Combine(dir, "out", "good.pdf"));
+            Assert.Contains(Resources.UploadFailed + ": " + bad, File.ReadAllText(log));
+            Assert.True(File.Exists(bad));
         }
 
         [Fact]
