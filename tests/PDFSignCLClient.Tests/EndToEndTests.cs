@@ -102,12 +102,12 @@ namespace PDFSignCLClient.Tests
         }
 
         [Fact]
-        public void UnreadablePdfIsDroppedAfterItsAttempts()
+        public async Task UnreadablePdfIsDroppedAfterItsAttempts()
         {
             string good = Pdf("in/good.pdf"), bad = Path.Combine(dir, "in", "bad.pdf");
             File.WriteAllText(bad, "not a PDF");
             Task run = Task.Run(() => Run("/src=" + Path.Combine(dir, "in"), "/dst=" + Path.Combine(dir, "out"), "/log=" + log));
-            Assert.True(run.Wait(TimeSpan.FromMinutes(2)), "the run did not end");
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(2))));
             AssertSigned(Path.Combine(dir, "out", "good.pdf"));
             Assert.Contains(Resources.UploadFailed + ": " + bad, File.ReadAllText(log));
             Assert.True(File.Exists(bad));
