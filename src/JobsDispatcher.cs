@@ -355,12 +355,13 @@ namespace PDFSignCLClient
 
                         // counter of attempts less than specified in settings
                     else if (j.CountAttempts < j.MaxAttempts)
-                    {
-                        // Sets the earliest time for the retry. GetNextJob skips the job until
-                        // this time, which is WaitingTime seconds from now.
-                        jobs[j.InputFile].AllowedStartTime = DateTime.Now.AddSeconds(j.WaitingTime);
-                        jobs[j.InputFile].CountAttempts = j.CountAttempts;
-                    }
+                        lock (jobs)
+                        {
+                            // Sets the earliest time for the retry. GetNextJob skips the job until
+                            // this time, which is WaitingTime seconds from now.
+                            jobs[j.InputFile].AllowedStartTime = DateTime.Now.AddSeconds(j.WaitingTime);
+                            jobs[j.InputFile].CountAttempts = j.CountAttempts;
+                        }
                     j.Working = false;
                 }
                 else
