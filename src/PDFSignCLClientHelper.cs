@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Windows.Forms;
 using System.Security.Cryptography.X509Certificates;
@@ -327,8 +328,8 @@ namespace PDFSignCLClient
         private string GetParameterValue(string str, string parameter, bool valueToUpper)
         {
             // Every occurrence of "/key=" and every double quote is removed, wherever it appears.
-            // The key match is case-sensitive, so "/SRC=x" keeps its prefix.
-            str = str.Replace("/" + parameter + "=", String.Empty).Replace("\"", String.Empty);
+            // The key match ignores case, as Parser's does, so "/SRC=x" gives "x".
+            str = Regex.Replace(str, Regex.Escape("/" + parameter + "="), String.Empty, RegexOptions.IgnoreCase).Replace("\"", String.Empty);
             str = valueToUpper ? str.ToUpper() : str;
             return str;
         }
