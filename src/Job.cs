@@ -118,15 +118,15 @@ namespace PDFSignCLClient
             {
                 // A locked file counts as an attempt that can be retried. A read-only file stops
                 // the job for good, because the original could not be deleted afterwards.
-                if (IsLocked(InputFile))
-                {
-                    Error = PDFSignCLClient.Properties.Resources.FileIsBlocked + ": " + InputFile;
-                    return;
-                }
                 if (IsFileReadOnly(InputFile))
                 {
                     Error = PDFSignCLClient.Properties.Resources.ReadOnly;
                     Status = jobStatus.stopped;
+                    return;
+                }
+                if (IsLocked(InputFile))
+                {
+                    Error = PDFSignCLClient.Properties.Resources.FileIsBlocked + ": " + InputFile;
                     return;
                 }
                 try
