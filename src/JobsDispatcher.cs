@@ -200,11 +200,10 @@ namespace PDFSignCLClient
                                 if (line.Contains(";"))
                                 {
                                     // The format is "source;destination". A line with only one
-                                    // non-empty part throws at steps[1], and the catch then stops
-                                    // reading the rest of the list.
+                                    // non-empty part, such as "a.pdf;", has no destination.
                                     string[] steps = line.Split(new char[]{';'},StringSplitOptions.RemoveEmptyEntries);
                                     src = steps[0];
-                                    dst = steps[1];
+                                    dst = steps.Length > 1 ? steps[1] : String.Empty;
                                     ext = Path.GetExtension(src);
                                     AddJobs(ref TempListFiles, ext, src, dst, subdirs, maxAttempts, waitingTime, profile);
                                 }
