@@ -243,7 +243,7 @@ namespace PDFSignCLClient
             if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
             // An existing log is appended to. Only creating a new file is wrapped in a try, so a
-            // failure while appending still propagates.
+            // failure while appending still propagates; a failure to create it is told on stderr.
             if (File.Exists(LogFilePath))
                 using (StreamWriter sw = new StreamWriter(new FileStream(LogFilePath, FileMode.Append, FileAccess.Write)))
                 {
@@ -261,7 +261,10 @@ namespace PDFSignCLClient
                         sw.Close();
                     }
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e.Message);
+                }
         }
 
         private void Parser(string[] parameters)
