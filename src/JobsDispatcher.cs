@@ -280,7 +280,7 @@ namespace PDFSignCLClient
                     if (String.IsNullOrWhiteSpace(outputFolder))
                         outDir = Path.GetDirectoryName(file);
                     else if (subfolders)
-                        outDir = Path.GetDirectoryName(file.Replace(inputFolder, outputFolder));
+                        outDir = Path.GetDirectoryName(Path.Combine(outputFolder, file.Substring(inputFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
                     string fileName = Path.GetFileName(file);
                     Job j = new Job(file, Path.Combine(outDir, fileName), profile, maxAttempts, waitingTime);
                     try
