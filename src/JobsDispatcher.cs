@@ -266,11 +266,11 @@ namespace PDFSignCLClient
             string[] files = null;
             try
             {
-                // Errors such as a missing folder are swallowed and give no jobs and no error
-                // entry.
+                // Errors such as a missing folder give no jobs and an error entry.
                 files = Directory.GetFiles(inputFolder, "*.pdf", subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
-            catch { }
+            catch (Exception e)
+            { AddError(inputFolder + ". " + e.Message); }
             if (files != null)
                 foreach (string file in files)
                 {
