@@ -135,7 +135,7 @@ namespace PDFSignCLClient
                     string label = Path.GetFileName(InputFile);
                     // Gives "pdf" for "a.PDF". The upload sends it upper-cased.
                     string ext = Path.GetExtension(InputFile).ToLower().TrimStart('.');
-                    UploadJobData ejbd = new UploadJobData
+                    UploadJobData uploadData = new UploadJobData
                     {
                         Ext = ext,
                         SettingsName = this.Profile,
@@ -147,7 +147,7 @@ namespace PDFSignCLClient
                     };
                     // This call is synchronous and swallows errors: an upload that gave no
                     // JobGuID counts a failed attempt, like the other upload errors.
-                    UploadJobAsync(ejbd);
+                    UploadJob(uploadData);
                     if (String.IsNullOrEmpty(JobGuID))
                         throw new Exception(PDFSignCLClient.Properties.Resources.UploadFailed);
                     Status = jobStatus.uploaded;                            
@@ -165,19 +165,16 @@ namespace PDFSignCLClient
                 Error = PDFSignCLClient.Properties.Resources.FileNotExist;
         }
 
-        private void UploadJobAsync(object data)
+        private void UploadJob(UploadJobData uploadData)
         {
             IncrementUploadCounter();
             try
             {
-                UploadJobData ejbData = data as UploadJobData;
-                string filePath = ejbData.FilePath;
-                UploadJobResult uploadResult = restHelper.UploadJobEx8(ejbData.Ext.ToUpper(), ejbData.SettingsName, ejbData.GfiName, ejbData.MaxPages, ejbData.AdditionalOutput,
-                                        ejbData.Label, ejbData.Priority, File.ReadAllBytes(filePath));
+                UploadJobResult uploadResult = restHelper.UploadJobEx8(uploadData.Ext.ToUpper(), uploadData.SettingsName, uploadData.GfiName, uploadData.MaxPages, uploadData.AdditionalOutput,
+                                        uploadData.Label, uploadData.Priority, File.ReadAllBytes(uploadData.FilePath));
                 // The GUID is kept only if the server reports at least one page.
                 if (!string.IsNullOrEmpty(uploadResult.JobGuid) && uploadResult.PageCount > 0)
                     JobGuID = uploadResult.JobGuid;
-                return;
             }
             catch
             { }
