@@ -23,7 +23,7 @@ namespace PDFSignCLClient
 
         private bool Uploading = true;
         private bool Downloading = true;
-        private Thread collectFilesThread;
+        private Thread coordinatorThread;
 
         private Dictionary<string, Job> jobs = new Dictionary<string, Job>();
 
@@ -81,15 +81,15 @@ namespace PDFSignCLClient
         /// </summary>
         public void Start()
         {
-            collectFilesThread = new Thread(Upload);
-            collectFilesThread.CurrentCulture = Thread.CurrentThread.CurrentCulture;
-            collectFilesThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
-            collectFilesThread.Start();
+            coordinatorThread = new Thread(Upload);
+            coordinatorThread.CurrentCulture = Thread.CurrentThread.CurrentCulture;
+            coordinatorThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
+            coordinatorThread.Start();
 
-            collectFilesThread = new Thread(Download);
-            collectFilesThread.CurrentCulture = Thread.CurrentThread.CurrentCulture;
-            collectFilesThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
-            collectFilesThread.Start();
+            coordinatorThread = new Thread(Download);
+            coordinatorThread.CurrentCulture = Thread.CurrentThread.CurrentCulture;
+            coordinatorThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
+            coordinatorThread.Start();
 
             // Polls until both coordinators have cleared their flags. The flags are not volatile,
             // and the loop relies on the sleep to see the change.
