@@ -39,11 +39,10 @@ namespace PDFSignCLClient
             get { return _SourceFilePath; }
             set
             {
-                string str = value;
                 // Drops the "/src=" prefix and quotes. A bare name with no drive colon or slash is
                 // treated as a PDF in the working directory, so "/src=report" becomes
                 // "<cwd>\report.PDF".
-                string pathValue = GetParameterValue(str, "src", false);
+                string pathValue = GetParameterValue(value, "src", false);
                 if (!pathValue.Contains(":") && !pathValue.Contains("/") && !pathValue.Contains("\\"))
                     pathValue = CurrentDirectory() + @"\" + pathValue + ".PDF";
                 _SourceFilePath = pathValue;
@@ -55,10 +54,9 @@ namespace PDFSignCLClient
             get { return _DestinationFilePath; }
             set
             {
-                string str = value;
                 // An empty value stays empty, which CreateJobs and AddJobs read as "write next to
                 // the input".
-                string pathValue = GetParameterValue(str, "dst", false);
+                string pathValue = GetParameterValue(value, "dst", false);
                 if (!String.IsNullOrWhiteSpace(pathValue) && (!pathValue.Contains(":") && !pathValue.Contains("/") && !pathValue.Contains("\\")))
                     pathValue = CurrentDirectory() + @"\" + pathValue + ".PDF";
                 _DestinationFilePath = pathValue;
@@ -70,9 +68,8 @@ namespace PDFSignCLClient
             get { return _PDFSignProfile; }
             set
             {
-                string str = value;                
-                // content of str => /config="Profile in english"
-                string profileName = GetParameterValue(str, "config", false);
+                // content of value => /config="Profile in english"
+                string profileName = GetParameterValue(value, "config", false);
                 // The profile is kept only if the server copy of it names a certificate. Otherwise
                 // the previous value, which may be the registry's last profile, stays in place and
                 // an error is logged.
@@ -89,8 +86,7 @@ namespace PDFSignCLClient
             get { return _LogFilePath; }
             set
             {
-                string str = value;
-                string pathValue = GetParameterValue(str, "log", false);
+                string pathValue = GetParameterValue(value, "log", false);
                 if (!String.IsNullOrWhiteSpace(pathValue))
                     _LogFilePath = pathValue;
             }
@@ -106,10 +102,9 @@ namespace PDFSignCLClient
             get { return _UserInterfaceLanguage; }
             set
             {
-                string str = value;
                 // The value is upper-cased, so "/lang=en" and "/lang=EN" both map to "1". Any
                 // other non-empty value maps to "0".
-                string lang = GetParameterValue(str, "lang", true);
+                string lang = GetParameterValue(value, "lang", true);
                 if (!String.IsNullOrWhiteSpace(lang))
                 {
                     if (lang == "EN")
@@ -196,16 +191,10 @@ namespace PDFSignCLClient
             {
                 foreach (EngineSettings es in settingsList)
                 {
-                    string str = es.Name;
                     // Only profiles that hold a certificate are kept. The first one becomes the
                     // default when no /config was given and no last profile was stored.
-                    if (IsContainsCertificate(str))
-                    {
-                        // str is built here but never read afterwards.
-                        if (!string.IsNullOrEmpty(es.Description))
-                            str = str + "(" + es.Description + ")";
+                    if (IsContainsCertificate(es.Name))
                         engineSettings.Add(es);
-                    }
                 }
 
                 // Assigning through the setter passes the bare name through GetParameterValue,
@@ -272,7 +261,7 @@ namespace PDFSignCLClient
             if (parameters.Length > 0)
                 for (int i = 0; i < parameters.Length; i++)
                 {
-                    string str = parameters[i].ToString();
+                    string str = parameters[i];
                     if (str.ToLower().Contains("/src="))
                         SourceFilePath = str;
                     else if (str.ToLower().Contains("/dst="))
