@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO;
 using System.Threading;
 
@@ -57,7 +56,7 @@ namespace PDFSignCLClient
         internal Job GetNextJob(Job.jobStatus startStatus)
         {
             lock (jobs)
-                foreach (Job j in jobs.Values.AsEnumerable())
+                foreach (Job j in jobs.Values)
                     if (!j.Working && j.Status == startStatus)
                         if ((j.CountAttempts > 0 && j.AllowedStartTime <= DateTime.Now) || j.CountAttempts == 0)
                             if (j.CountAttempts < j.MaxAttempts)
@@ -163,15 +162,13 @@ namespace PDFSignCLClient
             return jobGuids.ToArray();
         }
 
-        public void CreateJobs(string sourceFilePath, string destinationFilePath, string PDFSignProfile, bool processSubfolders)
+        public void CreateJobs(string sourceFilePath, string destinationFilePath, string profile, bool subdirs)
         {
             string src = sourceFilePath;
             string dst = destinationFilePath;
-            bool subdirs = processSubfolders;
             // Each job gets up to 5 attempts, with 10 seconds between retries.
             int maxAttempts = 5;
             int waitingTime = 10;
-            string profile = PDFSignProfile;
             List<Job> TempListFiles = new List<Job>();
             
             string ext = String.Empty;
@@ -297,10 +294,9 @@ namespace PDFSignCLClient
         /// </summary>
         private bool FindJob(Job.jobStatus TopStatus)
         {
-            int jobStatus = (int)TopStatus;
             lock (jobs)
                 foreach (var j in jobs)
-                    if ((int)j.Value.Status < jobStatus)
+                    if (j.Value.Status < TopStatus)
                         return true;
             return false;
         }
