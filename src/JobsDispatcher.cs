@@ -354,8 +354,7 @@ namespace PDFSignCLClient
                         {
                             // Sets the earliest time for the retry. GetNextJob skips the job until
                             // this time, which is WaitingTime seconds from now.
-                            jobs[j.InputFile].AllowedStartTime = DateTime.Now.AddSeconds(j.WaitingTime);
-                            jobs[j.InputFile].CountAttempts = j.CountAttempts;
+                            j.AllowedStartTime = DateTime.Now.AddSeconds(j.WaitingTime);
                         }
                     j.Working = false;
                 }
