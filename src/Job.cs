@@ -204,11 +204,10 @@ namespace PDFSignCLClient
             // status leaves the job at uploaded without counting an attempt.
             if (Status == jobStatus.uploaded && restHelper.GetStatus(JobGuID) == 4)
             {
-                    string jobGuid = JobGuID;
                     // The server keeps the result after retrieval, so a failed local write can
                     // download it again.
                     bool removeDocumentOnRetrieve = false;
-                    byte[] fileData = restHelper.DownloadResult(jobGuid, 0, removeDocumentOnRetrieve);
+                    byte[] fileData = restHelper.DownloadResult(JobGuID, 0, removeDocumentOnRetrieve);
                     if ((fileData == null) || (fileData.Length == 0))
                         Error = PDFSignCLClient.Properties.Resources.DownloadFailed + ": " + InputFile;
                     else
