@@ -198,9 +198,9 @@ namespace PDFSignCLClient
                                 {
                                     // The format is "source;destination". A line with only one
                                     // non-empty part, such as "a.pdf;", has no destination.
-                                    string[] steps = line.Split(new char[]{';'},StringSplitOptions.RemoveEmptyEntries);
-                                    src = steps[0];
-                                    dst = steps.Length > 1 ? steps[1] : String.Empty;
+                                    string[] parts = line.Split(new char[]{';'},StringSplitOptions.RemoveEmptyEntries);
+                                    src = parts[0];
+                                    dst = parts.Length > 1 ? parts[1] : String.Empty;
                                     ext = Path.GetExtension(src);
                                     AddJobs(ref TempListFiles, ext, src, dst, subdirs, maxAttempts, waitingTime, profile);
                                 }
@@ -257,7 +257,7 @@ namespace PDFSignCLClient
             else if (ext.ToUpper() == "")
                 AddFilesToList(ref TempListFiles, inputPath, outputPath, ProcessSubfolders, MaxAttempts, WaitingTime, Profile);
         }
-        private void AddFilesToList(ref List<Job> List, string inputFolder, string outputFolder, bool subfolders, int maxAttempts, int waitingTime, string profile)
+        private void AddFilesToList(ref List<Job> TempListFiles, string inputFolder, string outputFolder, bool subfolders, int maxAttempts, int waitingTime, string profile)
         {
             // Adding to the list of files having extension pdf
             string[] files = null;
@@ -282,7 +282,7 @@ namespace PDFSignCLClient
                     Job j = new Job(file, Path.Combine(outDir, fileName), profile, maxAttempts, waitingTime);
                     try
                     {
-                        List.Add(j);
+                        TempListFiles.Add(j);
                     }
                     catch { }
                 }

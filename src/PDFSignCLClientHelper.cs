@@ -282,11 +282,11 @@ namespace PDFSignCLClient
         /// a non-blank issuerorpath attribute. An empty name, an empty download or a missing
         /// element all give false.
         /// </summary>
-        private bool IsContainsCertificate(string Profil)
+        private bool IsContainsCertificate(string profileName)
         {
-            if (String.IsNullOrEmpty(Profil))
+            if (String.IsNullOrEmpty(profileName))
                 return false;
-            byte[] profile = restHelper.DownloadProfile(Profil);
+            byte[] profile = restHelper.DownloadProfile(profileName);
             if ((profile != null) && (profile.Length > 0))
             {
                 XmlDocument xmlDoc = new XmlDocument();
