@@ -216,7 +216,7 @@ namespace PDFSignCLClient
                 }
             }
             else
-                AddError(PDFSignCLClient.Properties.Resources.ConnectionFalied);
+                AddError(PDFSignCLClient.Properties.Resources.ConnectionFailed);
 
             // No log is written unless /log was given. Errors are only kept in memory until this
             // point.

@@ -148,7 +148,7 @@ namespace PDFSignCLClient.Tests
             Registry.SetValue(@"HKEY_CURRENT_USER\Software\PDFSignCLClient", "password", "wrong");
             string pdf = Pdf("a.pdf");
             Run("/src=" + pdf, "/log=" + log);
-            Assert.Contains(Resources.ConnectionFalied, File.ReadAllText(log));
+            Assert.Contains(Resources.ConnectionFailed, File.ReadAllText(log));
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "blank.pdf")), File.ReadAllBytes(pdf));
         }
 
