@@ -238,7 +238,7 @@ namespace PDFSignCLClient
                         jobs[j.InputFile].Status = Job.jobStatus.collected;
                     }
         }
-        #region auxillary methods
+        #region auxiliary methods
         private void AddJobs(ref List<Job> TempListFiles, string ext, string inputPath, string outputPath, bool ProcessSubfolders, int MaxAttempts, int WaitingTime, string Profile)
         {
             // For a single PDF, the output path is taken as a file path. An empty output means the
@@ -333,7 +333,7 @@ namespace PDFSignCLClient
                         RemoveJob(j);
                     }
 
-                        // sattus = finished or an attempt to process file is greater than specified value
+                        // status = finished or an attempt to process file is greater than specified value
                     else if (j.Status == Job.jobStatus.finished || j.CountAttempts >= j.MaxAttempts)
                     {
                         if (!string.IsNullOrWhiteSpace(j.Error))
@@ -360,7 +360,7 @@ namespace PDFSignCLClient
                 }
                 else
                 {
-                    // if there is no collected job but they exist then continue waiting for the end of proccessing
+                    // if there is no collected job but they exist then continue waiting for the end of processing
                     if (FindJob(finishStatus))
                         Thread.Sleep(100);
                     else

@@ -20,7 +20,7 @@ namespace PDFSignCLClient
         private readonly string AppName = PDFSignCLClient.Properties.Resources.AppName;
         // contain list of available profiles
         private List<EngineSettings> engineSettings = new List<EngineSettings>();
-        // dictionary with list of jobs
+        // dispatcher of the list of jobs
         private JobsDispatcher jobs = new JobsDispatcher();
 
         public static RestHelper restHelper = new RestHelper();
@@ -226,7 +226,7 @@ namespace PDFSignCLClient
 
         private void SaveToLog()
         {
-            // adding to the errors local list of erros reported in the jobs class
+            // adding to the errors local list of errors reported in the jobs class
             errors.AddRange(jobs.GetErrors());
             string dir = Path.GetDirectoryName(LogFilePath);
             if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
@@ -307,7 +307,7 @@ namespace PDFSignCLClient
             return false;
         }
         
-        // Getting the directory where application is located
+        // Getting the working directory
         private string CurrentDirectory()
         {
             try
